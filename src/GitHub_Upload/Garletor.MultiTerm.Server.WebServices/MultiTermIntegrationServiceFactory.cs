@@ -20,12 +20,11 @@ namespace Garletor.MultiTerm.Server.WebServices
 
 			var serviceMetadataBehavior = new ServiceMetadataBehavior();
 			serviceMetadataBehavior.HttpGetEnabled = true;
-			serviceMetadataBehavior.MetadataExporter.PolicyVersion = PolicyVersion.Policy15;
 			serviceHost.Description.Behaviors.Add(serviceMetadataBehavior);
 
             serviceHost.Description.Behaviors.Add(new DiagnosticBehavior("App.Diagnostics"));
 
-            serviceHost.AddDefaultEndpoints();
+            serviceHost.AddServiceEndpoint(typeof(IMultiTermIntegrationService), new BasicHttpBinding(), string.Empty);
 
             ServiceEndpoint serviceEndpoint = serviceHost.Description.Endpoints.Where(ea => ea.Contract.ContractType == typeof(IMultiTermIntegrationService)).SingleOrDefault();
             serviceEndpoint.Behaviors.Add(new CultureBehavior());
