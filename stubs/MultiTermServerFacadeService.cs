@@ -5,6 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Garletor.MultiTerm.Core.Common.Search;
 using Garletor.MultiTerm.Core.Contracts;
@@ -19,7 +21,18 @@ namespace Garletor.MultiTerm.Server.Facade
             public readonly HashSet<string> Termbases = new HashSet<string>();
         }
 
+        private class Job
+        {
+            public string Status;
+            public string OutputFile;
+            public readonly CancellationTokenSource Cancellation = new CancellationTokenSource();
+        }
+
+        /// <summary>The job type number of an export, the one job type of this stand-in.</summary>
+        public const int ExportJobType = 1;
+
         private static readonly Dictionary<string, Session> Sessions = new Dictionary<string, Session>();
+        private static readonly Dictionary<string, Job> Jobs = new Dictionary<string, Job>();
 
         private static IEnumerable<XElement> Termbases()
         {
@@ -164,22 +177,41 @@ namespace Garletor.MultiTerm.Server.Facade
 
         public string TermbaseGetConceptX(string termbaseCookie, int conceptId, int termbaseUserId, bool fromExport, bool readOnly, int activeCatalogueObjectId, bool fullForm)
         {
-            throw new NotImplementedException();
+            return Find(Entries(Open(termbaseCookie)), entry => (int)entry.Element("concept"), conceptId, "entry").ToString(SaveOptions.DisableFormatting);
         }
 
         public void TermbaseGetBLOB(string termbaseCookie, int blobId, out string ptag, out string base64)
         {
-            throw new NotImplementedException();
+            XElement blob = Find(Open(termbaseCookie).Elements("blob"), candidate => (int)candidate.Attribute("id"), blobId, "multimedia object");
+            ptag = (string)blob.Attribute("ptag");
+            base64 = blob.Value;
         }
 
         public string GetCatalogXMLRepresentationForType(string termbaseCookie, int termbaseUserId, int objectType, bool needDescription)
         {
-            throw new NotImplementedException();
+            return new XElement("objects", Open(termbaseCookie).Elements("object").Where(item => (int)item.Attribute("type") == objectType)
+                .Select(item => new XElement("object", item.Attribute("id"), item.Attribute("name"), needDescription ? item.Attribute("description") : null))).ToString();
         }
 
         public string GetObjectXMLRepresentation(string termbaseCookie, int termbaseUserId, int objectId)
         {
-            throw new NotImplementedException();
+            return CatalogueObject(Open(termbaseCookie), objectId).ToString();
+        }
+
+        private static XElement CatalogueObject(XElement termbase, int objectId)
+        {
+            return Find(termbase.Elements("object"), item => (int)item.Attribute("id"), objectId, "catalogue object").Elements().First();
+        }
+
+        private static XElement Find(IEnumerable<XElement> elements, Func<XElement, int> id, int wanted, string what)
+        {
+            XElement found = elements.FirstOrDefault(element => id(element) == wanted);
+            if (found == null)
+            {
+                throw new ArgumentException("The termbase holds no " + what + " with id " + wanted + ".");
+            }
+
+            return found;
         }
 
         public void TermbaseActivateFilter(string termbaseCookie, int filterId)
@@ -207,29 +239,77 @@ namespace Garletor.MultiTerm.Server.Facade
             throw new NotImplementedException();
         }
 
+        /// <summary>Starts an export of the termbase's entries as MultiTerm XML, the one job type of this stand-in.</summary>
         public string JobCreate(string termbaseCookie, int jobType, int catalogueId, int termbaseUserId, string initData)
         {
-            throw new NotImplementedException();
+            XElement termbase = Open(termbaseCookie);
+            if (jobType != ExportJobType)
+            {
+                throw new NotSupportedException("Job type " + jobType + " is not supported; export is job type " + ExportJobType + ".");
+            }
+
+            Job job = new Job { Status = "Running" };
+            string jobId = Guid.NewGuid().ToString();
+            job.OutputFile = Path.Combine(JobsGetFolderLocation(), jobId + ".xml");
+            lock (Jobs)
+            {
+                Jobs.Add(jobId, job);
+            }
+
+            CancellationToken token = job.Cancellation.Token;
+            Task.Run(() =>
+            {
+                XElement export = new XElement("mtf", Entries(termbase).TakeWhile(entry => !token.IsCancellationRequested));
+                if (!token.IsCancellationRequested)
+                {
+                    export.Save(job.OutputFile);
+                }
+
+                lock (Jobs)
+                {
+                    job.Status = job.Status == "Running" ? "Completed" : job.Status;
+                }
+            }, token);
+            return jobId;
+        }
+
+        private static Job FindJob(string jobId)
+        {
+            lock (Jobs)
+            {
+                Job job;
+                if (!Jobs.TryGetValue(jobId ?? "", out job))
+                {
+                    throw new ArgumentException("There is no job with id '" + jobId + "'.");
+                }
+
+                return job;
+            }
         }
 
         public string JobGetStatus(string sessionId, string jobId)
         {
-            throw new NotImplementedException();
+            return FindJob(jobId).Status;
         }
 
         public void JobAbort(string sessionId, string jobId)
         {
-            throw new NotImplementedException();
+            Job job = FindJob(jobId);
+            job.Cancellation.Cancel();
+            lock (Jobs)
+            {
+                job.Status = "Aborted";
+            }
         }
 
         public string JobsGetFolderLocation()
         {
-            throw new NotImplementedException();
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "MultiTermJobs")).FullName;
         }
 
         public string JobGetOutputFilePathforExport(string jobId)
         {
-            throw new NotImplementedException();
+            return FindJob(jobId).OutputFile;
         }
     }
 }
