@@ -19,7 +19,22 @@ namespace Garletor.MultiTerm.Server.Facade
         {
             public string UserName;
             public readonly HashSet<string> Termbases = new HashSet<string>();
+            public XElement Filter;
         }
+
+        /// <summary>A term of an index, with its term id: its place among all terms of the termbase.</summary>
+        private class IndexTerm
+        {
+            public XElement Group;
+            public int TermId;
+            public XElement Entry { get { return Group.Parent.Parent; } }
+            public string Term { get { return (string)Group.Element("term"); } }
+        }
+
+        private delegate IEnumerable<HitTerm> Browse(List<IndexTerm> terms, Func<IndexTerm, bool> eligible, TermbaseSearchParams termbaseParams, MultiTermSearchParams searchParams, SearchInfo info);
+
+        /// <summary>Terms scoring under this are no hits of Multisearch.</summary>
+        private const int FuzzyFloor = 50;
 
         private class Job
         {
@@ -214,29 +229,135 @@ namespace Garletor.MultiTerm.Server.Facade
             return found;
         }
 
+        /// <summary>Makes a filter, a catalogue object that accepts the entries holding a value in a field, active for the cookie's session.</summary>
         public void TermbaseActivateFilter(string termbaseCookie, int filterId)
         {
-            throw new NotImplementedException();
+            Session session;
+            XElement filter = CatalogueObject(Open(termbaseCookie, out session), filterId);
+            if (filter.Name != "Filter")
+            {
+                throw new ArgumentException("The catalogue object " + filterId + " is no filter.");
+            }
+
+            session.Filter = filter;
         }
 
         public void TermbaseDeactivateFilter(string termbaseCookie, int filterId)
         {
-            throw new NotImplementedException();
+            Session session;
+            Open(termbaseCookie, out session);
+            session.Filter = null;
         }
 
+        private static bool Accepts(XElement filter, XElement entry)
+        {
+            return filter == null || entry.Descendants("descrip").Any(descrip =>
+                (string)descrip.Attribute("type") == (string)filter.Element("Field") && descrip.Value == (string)filter.Element("Value"));
+        }
+
+        /// <summary>Scores a term against the search expression: 100 when equal ignoring case, else from their edit distance.</summary>
+        private static int Score(string searchExpr, string term)
+        {
+            string a = searchExpr.ToLowerInvariant(), b = term.ToLowerInvariant();
+            if (a == b)
+            {
+                return 100;
+            }
+
+            int[] distances = Enumerable.Range(0, b.Length + 1).ToArray();
+            for (int i = 1; i <= a.Length; i++)
+            {
+                int diagonal = distances[0];
+                distances[0] = i;
+                for (int j = 1; j <= b.Length; j++)
+                {
+                    int above = distances[j];
+                    distances[j] = Math.Min(Math.Min(above, distances[j - 1]) + 1, diagonal + (a[i - 1] == b[j - 1] ? 0 : 1));
+                    diagonal = above;
+                }
+            }
+
+            int length = Math.Max(a.Length, b.Length);
+            return Math.Min(99, 100 * (length - distances[b.Length]) / length);
+        }
+
+        private static HitTerm Hit(IndexTerm term, string searchExpr)
+        {
+            return new HitTerm { EntryId = (int)term.Entry.Element("concept"), TermId = term.TermId, Term = term.Term, Score = Score(searchExpr, term.Term) };
+        }
+
+        private static SearchPosStruct Position(int position)
+        {
+            return new SearchPosStruct { Position = position };
+        }
+
+        /// <summary>Runs a browse for each search param and each termbase param over the source index's terms in alphabetical order,
+        /// with the eligible terms: from entries that the session's filter accepts and, with TargetRequired, that hold a target term.</summary>
+        private static HitTerm[] Search(TermbaseSearchParams[] termbasesParams, MultiTermSearchParams[] searchParams, out SearchInfo[] searchInfo, Browse browse)
+        {
+            List<HitTerm> hits = new List<HitTerm>();
+            List<SearchInfo> infos = new List<SearchInfo>();
+            foreach (MultiTermSearchParams search in searchParams)
+            {
+                foreach (TermbaseSearchParams termbaseParams in termbasesParams)
+                {
+                    Session session;
+                    XElement termbase = Open(termbaseParams.TermbaseCookie, out session);
+                    XElement filter = session.Filter;
+                    List<IndexTerm> terms = Entries(termbase).Descendants("termGrp")
+                        .Select((group, position) => new IndexTerm { Group = group, TermId = position + 1 })
+                        .Where(term => (string)term.Group.Parent.Element("language").Attribute("type") == termbaseParams.SourceIndex)
+                        .OrderBy(term => term.Term, StringComparer.InvariantCultureIgnoreCase).ThenBy(term => term.TermId).ToList();
+                    Func<IndexTerm, bool> eligible = term => Accepts(filter, term.Entry) && (!search.TargetRequired || TermGroups(term.Entry, termbaseParams.TargetIndex).Any());
+                    SearchInfo info = new SearchInfo { TermbaseName = (string)termbase.Attribute("name") };
+                    hits.AddRange(browse(terms, eligible, termbaseParams, search, info));
+                    infos.Add(info);
+                }
+            }
+
+            searchInfo = infos.ToArray();
+            return hits.ToArray();
+        }
+
+        /// <summary>The best MaxHits terms at or above the fuzzy floor, best first; the positions to browse from lie before the first and after the last.</summary>
         public HitTerm[] Multisearch(TermbaseSearchParams[] termbasesParams, MultiTermSearchParams[] searchParams, out SearchInfo[] searchInfo)
         {
-            throw new NotImplementedException();
+            return Search(termbasesParams, searchParams, out searchInfo, (terms, eligible, termbaseParams, search, info) =>
+            {
+                string searchExpr = search.SearchExpr ?? "";
+                List<int> found = Enumerable.Range(0, terms.Count).Where(i => eligible(terms[i]) && Score(searchExpr, terms[i].Term) >= FuzzyFloor)
+                    .OrderByDescending(i => Score(searchExpr, terms[i].Term)).ThenBy(i => i).Take(search.MaxHits).ToList();
+                int insertion = terms.Count(term => StringComparer.InvariantCultureIgnoreCase.Compare(term.Term, searchExpr) < 0);
+                info.StartingPosPrev = Position(found.Count == 0 ? insertion : found.Min());
+                info.StartingPosNext = Position(found.Count == 0 ? insertion : found.Max() + 1);
+                return found.Select(i => Hit(terms[i], searchExpr));
+            });
         }
 
+        /// <summary>The MaxHits eligible terms from StartingPosNext on, scored with no floor.</summary>
         public HitTerm[] MultisearchNext(TermbaseSearchParams[] termbasesParams, MultiTermSearchParams[] searchParams, out SearchInfo[] searchInfo)
         {
-            throw new NotImplementedException();
+            return Search(termbasesParams, searchParams, out searchInfo, (terms, eligible, termbaseParams, search, info) =>
+            {
+                int start = Math.Max(0, Math.Min(termbaseParams.StartingPosNext.Position, terms.Count));
+                List<int> page = Enumerable.Range(start, terms.Count - start).Where(i => eligible(terms[i])).Take(search.MaxHits).ToList();
+                info.StartingPosPrev = Position(start);
+                info.StartingPosNext = Position(page.Count == search.MaxHits && page.Count > 0 ? page.Last() + 1 : terms.Count);
+                return page.Select(i => Hit(terms[i], search.SearchExpr ?? ""));
+            });
         }
 
+        /// <summary>The MaxHits eligible terms before StartingPosPrev, in alphabetical order, scored with no floor.</summary>
         public HitTerm[] MultisearchPrev(TermbaseSearchParams[] termbasesParams, MultiTermSearchParams[] searchParams, out SearchInfo[] searchInfo)
         {
-            throw new NotImplementedException();
+            return Search(termbasesParams, searchParams, out searchInfo, (terms, eligible, termbaseParams, search, info) =>
+            {
+                int end = Math.Max(0, Math.Min(termbaseParams.StartingPosPrev.Position, terms.Count));
+                List<int> page = Enumerable.Range(0, end).Reverse().Where(i => eligible(terms[i])).Take(search.MaxHits).Reverse().ToList();
+                info.StartingPosPrev = Position(page.Count == search.MaxHits && page.Count > 0 ? page.First() : 0);
+                info.StartingPosNext = Position(end);
+                return page.Select(i => Hit(terms[i], search.SearchExpr ?? ""));
+            });
         }
 
         /// <summary>Starts an export of the termbase's entries as MultiTerm XML, the one job type of this stand-in.</summary>

@@ -50,7 +50,7 @@ namespace Garletor.MultiTerm.Server.WebServices.Tests
             Assert.Equal(1, connection.TermbaseUserId);
             Assert.Null(client.ConnectToTermbase(sessionId, "Unknown"));
             Assert.Null(client.ConnectToTermbase("no-session", "Medicine"));
-            Assert.Equal(8, client.GetTermbaseConceptCount(sessionId, "MEDICINE_DB"));
+            Assert.Equal(9, client.GetTermbaseConceptCount(sessionId, "MEDICINE_DB"));
 
             client.DisconnectFromTermbase(sessionId, "MEDICINE_DB");
 

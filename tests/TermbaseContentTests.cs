@@ -83,7 +83,7 @@ namespace Garletor.MultiTerm.Server.WebServices.Tests
             string output = client.JobGetOutputFilePathforExport(sessionId, jobId);
             Assert.Equal("Completed", client.JobGetStatus(sessionId, jobId));
             Assert.Equal(client.JobsGetFolderLocation(sessionId), Path.GetDirectoryName(output));
-            Assert.Equal(8, XElement.Load(output).Elements("conceptGrp").Count());
+            Assert.Equal(9, XElement.Load(output).Elements("conceptGrp").Count());
 
             client.JobAbort(sessionId, jobId);
 
