@@ -11,7 +11,7 @@ namespace Garletor.Enterprise2.Platform
 {
     public static class IdentityHelper
     {
-        public const string SystemIdentityName = "System";
+        private const string SystemIdentityName = "System";
 
         public static void SetCurrentThreadToSystemUniqueIdentity()
         {

@@ -44,7 +44,7 @@ namespace Garletor.MultiTerm.Server.Facade
         }
 
         /// <summary>The job type number of an export, the one job type of this stand-in.</summary>
-        public const int ExportJobType = 1;
+        private const int ExportJobType = 1;
 
         private static readonly Dictionary<string, Session> Sessions = new Dictionary<string, Session>();
         private static readonly Dictionary<string, Job> Jobs = new Dictionary<string, Job>();
@@ -73,7 +73,13 @@ namespace Garletor.MultiTerm.Server.Facade
         {
             string[] parts = (termbaseCookie ?? "").Split(new[] { "|*|", "|+|" }, StringSplitOptions.None);
             session = parts.Length == 3 ? FindSession(parts[1]) : null;
-            XElement termbase = session != null && session.Termbases.Contains(parts[0]) ? Termbase("database", parts[0]) : null;
+            bool connected;
+            lock (Sessions)
+            {
+                connected = session != null && session.Termbases.Contains(parts[0]);
+            }
+
+            XElement termbase = connected ? Termbase("database", parts[0]) : null;
             if (termbase == null)
             {
                 throw new InvalidOperationException("The termbase cookie '" + termbaseCookie + "' names no termbase connected in a live session.");
@@ -325,12 +331,12 @@ namespace Garletor.MultiTerm.Server.Facade
             return Search(termbasesParams, searchParams, out searchInfo, (terms, eligible, termbaseParams, search, info) =>
             {
                 string searchExpr = search.SearchExpr ?? "";
-                List<int> found = Enumerable.Range(0, terms.Count).Where(i => eligible(terms[i]) && Score(searchExpr, terms[i].Term) >= FuzzyFloor)
-                    .OrderByDescending(i => Score(searchExpr, terms[i].Term)).ThenBy(i => i).Take(search.MaxHits).ToList();
+                var found = Enumerable.Range(0, terms.Count).Where(i => eligible(terms[i])).Select(i => new { Position = i, Hit = Hit(terms[i], searchExpr) })
+                    .Where(hit => hit.Hit.Score >= FuzzyFloor).OrderByDescending(hit => hit.Hit.Score).ThenBy(hit => hit.Position).Take(search.MaxHits).ToList();
                 int insertion = terms.Count(term => StringComparer.InvariantCultureIgnoreCase.Compare(term.Term, searchExpr) < 0);
-                info.StartingPosPrev = Position(found.Count == 0 ? insertion : found.Min());
-                info.StartingPosNext = Position(found.Count == 0 ? insertion : found.Max() + 1);
-                return found.Select(i => Hit(terms[i], searchExpr));
+                info.StartingPosPrev = Position(found.Count == 0 ? insertion : found.Min(hit => hit.Position));
+                info.StartingPosNext = Position(found.Count == 0 ? insertion : found.Max(hit => hit.Position) + 1);
+                return found.Select(hit => hit.Hit);
             });
         }
 
