@@ -15,7 +15,7 @@ namespace Garletor.MultiTerm.Server.WebServices.Tests
         {
             host = new MultiTermIntegrationServiceFactory().Create(null);
             host.Open();
-            factory = new ChannelFactory<IMultiTermIntegrationService>(new BasicHttpBinding { MaxReceivedMessageSize = 1 << 20 }, new EndpointAddress(host.BaseAddresses[0]));
+            factory = new ChannelFactory<IMultiTermIntegrationService>(new BasicHttpBinding(), new EndpointAddress(host.BaseAddresses[0]));
             Client = factory.CreateChannel();
         }
 
