@@ -168,7 +168,7 @@ namespace Garletor.MultiTerm.Server.WebServices
 				int direction,
 				out SearchInfo[] searchInfo)
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
             string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
 
             // Apply filter (this reads the filter)
@@ -176,7 +176,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                if (activeFilterId != -1)
                {
-                   S.TermbaseActivateFilter(termbaseCookie, activeFilterId);
+                   server.TermbaseActivateFilter(termbaseCookie, activeFilterId);
 				}
 				if (activeFilterId == -1 || termbasesParams.Length <= 1)
 				{
@@ -249,7 +249,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                 if (activeFilterId != -1)
                 {
-                    S.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
+                    server.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
                 }
             }
 		}
@@ -264,7 +264,7 @@ namespace Garletor.MultiTerm.Server.WebServices
 			  int direction,
 			  out SearchInfo[] searchInfo)
 		{
-			ITerminologyConnectionProvider s = GetTerminologyServer();
+			ITerminologyConnectionProvider server = GetTerminologyServer();
 			string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
 
 			// apply the filter (it has already been read)
@@ -272,13 +272,13 @@ namespace Garletor.MultiTerm.Server.WebServices
 			switch (direction)
 			{
 				case 1:		// prev
-					searchTerms = s.MultisearchPrev(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
+					searchTerms = server.MultisearchPrev(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
 					break;
 				case 2:		// next
-					searchTerms = s.MultisearchNext(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
+					searchTerms = server.MultisearchNext(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
 					break;
 				default:
-					searchTerms = s.Multisearch(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
+					searchTerms = server.Multisearch(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
 					break;
 			}
 			if (log.IsDebugEnabled)
@@ -298,7 +298,7 @@ namespace Garletor.MultiTerm.Server.WebServices
 					int entryId = hit.EntryId;
 					if (!entries.ContainsKey(entryId))
 					{
-						string returnXML = s.TermbaseGetConceptX(termbaseCookie, entryId, termbaseUserId, /* fromExport */ false, /*readOnly*/ true, activeCatalogueObjectId, /* fullForm */ false);
+						string returnXML = server.TermbaseGetConceptX(termbaseCookie, entryId, termbaseUserId, /* fromExport */ false, /*readOnly*/ true, activeCatalogueObjectId, /* fullForm */ false);
 						entries[entryId] = returnXML;
 					}
 				}
@@ -324,7 +324,7 @@ namespace Garletor.MultiTerm.Server.WebServices
                 int minScore,
                 out SearchInfo[] searchInfo)
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
             string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
 
             // Apply filter (this reads the filter)
@@ -332,7 +332,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                if (activeFilterId != -1)
                {
-                   S.TermbaseActivateFilter(termbaseCookie, activeFilterId);
+                   server.TermbaseActivateFilter(termbaseCookie, activeFilterId);
                }
 
                if (activeFilterId == -1 || termbasesParams.Length <= 1)
@@ -404,7 +404,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                 if (activeFilterId != -1)
                 {
-                    S.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
+                    server.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
                 }
             }
         }
@@ -418,9 +418,9 @@ namespace Garletor.MultiTerm.Server.WebServices
                 int minScore,
 				out SearchInfo[] searchInfo)
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
             string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
-			HitTerm[] searchTerms = S.Multisearch(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
+			HitTerm[] searchTerms = server.Multisearch(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
 			if(log.IsDebugEnabled)
 				log.DebugFormat("LookupConceptsAndTerms: searchTerms: {0}", searchTerms.Length);
 
@@ -453,7 +453,7 @@ namespace Garletor.MultiTerm.Server.WebServices
                     }
                     else
                     {
-                        string entryXML = S.TermbaseGetConceptX(termbaseCookie, entryId, termbaseUserId, /*fromExport*/ false, /*readOnly*/ true, activeCatalogueObjectId, /*full form*/false);
+                        string entryXML = server.TermbaseGetConceptX(termbaseCookie, entryId, termbaseUserId, /*fromExport*/ false, /*readOnly*/ true, activeCatalogueObjectId, /*full form*/false);
                         results.Add(entryId + "");//Entry ID
                         results.Add(entryXML);//Entry XML
                         results.Add(hit.Term);//Term
@@ -477,7 +477,7 @@ namespace Garletor.MultiTerm.Server.WebServices
                 MultiTermSearchParams[] multiSearchParamsArray,
                 int minScore)
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
             string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
 
             // Apply filter (this reads the filter)
@@ -485,7 +485,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                if (activeFilterId != -1)
                {
-                   S.TermbaseActivateFilter(termbaseCookie, activeFilterId);
+                   server.TermbaseActivateFilter(termbaseCookie, activeFilterId);
                }
 
                if (activeFilterId == -1 || termbasesParams.Length <= 1)
@@ -547,7 +547,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                 if (activeFilterId != -1)
                 {
-                    S.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
+                    server.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
                 }
             }
         }
@@ -560,7 +560,7 @@ namespace Garletor.MultiTerm.Server.WebServices
 				MultiTermSearchParams[] multiSearchParamsArray,
 				int minScore)
 		{
-			ITerminologyConnectionProvider S = GetTerminologyServer();
+			ITerminologyConnectionProvider server = GetTerminologyServer();
 			string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
 
 			List<string> results = new List<string>();
@@ -572,7 +572,7 @@ namespace Garletor.MultiTerm.Server.WebServices
 			 *  MultiTermSearchParams[] array. */
 			foreach (MultiTermSearchParams multiSearchParams in multiSearchParamsArray)
 			{
-				HitTerm[] searchTerms = S.Multisearch(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfos[i++]);
+				HitTerm[] searchTerms = server.Multisearch(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfos[i++]);
 				bool checkScore = minScore > 0;
 
 				foreach (HitTerm hit in searchTerms)
@@ -586,7 +586,7 @@ namespace Garletor.MultiTerm.Server.WebServices
 						int entryId = hit.EntryId;
 						if (!entries.ContainsKey(entryId))
 						{
-							string returnXML = S.TermbaseGetConceptX(termbaseCookie, entryId, termbaseUserId, /* fromExport */ false, /*readOnly*/ true, activeCatalogueObjectId, /* fullForm */ false);
+							string returnXML = server.TermbaseGetConceptX(termbaseCookie, entryId, termbaseUserId, /* fromExport */ false, /*readOnly*/ true, activeCatalogueObjectId, /* fullForm */ false);
 
 							results.Add(entryId + "");
 							results.Add(returnXML);
@@ -617,14 +617,14 @@ namespace Garletor.MultiTerm.Server.WebServices
 				int direction,
 				out SearchInfo[] searchInfo)
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
             string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
 
             try
             {
                if (activeFilterId != -1)
                {
-                   S.TermbaseActivateFilter(termbaseCookie, activeFilterId);
+                   server.TermbaseActivateFilter(termbaseCookie, activeFilterId);
            	   }
 
                List<string> results = new List<string>();
@@ -688,7 +688,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                 if (activeFilterId != -1)
                 {
-                    S.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
+                    server.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
                 }
             }
         }
@@ -767,7 +767,7 @@ namespace Garletor.MultiTerm.Server.WebServices
 				List<string> result,
 				IDictionary<int, string> entries)
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
             string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
 
             // apply the filter (it has already been read)
@@ -775,13 +775,13 @@ namespace Garletor.MultiTerm.Server.WebServices
             switch (direction)
             {
 				case 1:		// prev
-					searchTerms = S.MultisearchPrev(termbasesParams, new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
+					searchTerms = server.MultisearchPrev(termbasesParams, new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
 					break;
 				case 2:		// next
-					searchTerms = S.MultisearchNext(termbasesParams, new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
+					searchTerms = server.MultisearchNext(termbasesParams, new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
 					break;
 				default:
-					searchTerms = S.Multisearch(termbasesParams, new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
+					searchTerms = server.Multisearch(termbasesParams, new MultiTermSearchParams[] { multiSearchParams }, out searchInfo);
 					break;
             }
             bool checkScore = minScore > 0;
@@ -797,7 +797,7 @@ namespace Garletor.MultiTerm.Server.WebServices
                     int entryId = hit.EntryId;
                     if (!entries.ContainsKey(entryId))
                     {
-                        string returnXML = S.TermbaseGetConceptX(termbaseCookie, entryId, termbaseUserId, /* fromExport */ false, /*readOnly*/ true, activeCatalogueObjectId, /* fullForm */ false);
+                        string returnXML = server.TermbaseGetConceptX(termbaseCookie, entryId, termbaseUserId, /* fromExport */ false, /*readOnly*/ true, activeCatalogueObjectId, /* fullForm */ false);
                         result.Add(returnXML);
                         entries[entryId] = "";
                     }
@@ -810,14 +810,14 @@ namespace Garletor.MultiTerm.Server.WebServices
                 TermbaseSearchParams[] termbasesParams,
                 MultiTermSearchParams[] multiSearchParamsArray)
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
 
             SearchInfo[][] searchInfos = new SearchInfo[multiSearchParamsArray.Length][];
             int i = 0;
 
             foreach (MultiTermSearchParams multiSearchParams in multiSearchParamsArray)
             {
-                HitTerm[] searchTerms = S.Multisearch(
+                HitTerm[] searchTerms = server.Multisearch(
 						ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, 
 						out searchInfos[i++]);
                 if (searchTerms.Length > 0)
@@ -834,7 +834,7 @@ namespace Garletor.MultiTerm.Server.WebServices
                 TermbaseSearchParams[] termbasesParams,
                 MultiTermSearchParams[][] multiSearchParamsArray)
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
             string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
             bool[] result = new bool[multiSearchParamsArray.Length];
 
@@ -843,7 +843,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                 if (activeFilterId != -1)
                 {
-                    S.TermbaseActivateFilter(termbaseCookie, activeFilterId);
+                    server.TermbaseActivateFilter(termbaseCookie, activeFilterId);
                 }
 
                 for (int i = 0; i < result.Length; ++i)
@@ -889,7 +889,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                 if (activeFilterId != -1)
                 {
-                    S.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
+                    server.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
                 }
             }
 
@@ -907,7 +907,7 @@ namespace Garletor.MultiTerm.Server.WebServices
                 int minScore
             )
         {
-            ITerminologyConnectionProvider S = GetTerminologyServer();
+            ITerminologyConnectionProvider server = GetTerminologyServer();
             string termbaseCookie = GetTermbaseCookie(physicalDatabaseName, sessionId);
 			
             // Apply filter (this reads the filter)
@@ -915,7 +915,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                if (activeFilterId != -1)
                {
-                   S.TermbaseActivateFilter(termbaseCookie, activeFilterId);
+                   server.TermbaseActivateFilter(termbaseCookie, activeFilterId);
                }
 
 				bool[] results = new bool[multiSearchParamsArray.Length];
@@ -973,7 +973,7 @@ namespace Garletor.MultiTerm.Server.WebServices
             {
                 if (activeFilterId != -1)
                 {
-                    S.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
+                    server.TermbaseDeactivateFilter(termbaseCookie, activeFilterId);
                 }
             }
         }
@@ -983,11 +983,11 @@ namespace Garletor.MultiTerm.Server.WebServices
                 MultiTermSearchParams multiSearchParams,
                  int minScore)
         {
-			ITerminologyConnectionProvider S = GetTerminologyServer();
+			ITerminologyConnectionProvider server = GetTerminologyServer();
             SearchInfo[] searchInfos = null;
             bool checkScore = minScore > 0;
 
-			HitTerm[] searchTerms = S.Multisearch(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfos);
+			HitTerm[] searchTerms = server.Multisearch(ConvertTermbaseSearchParams(sessionId, termbasesParams), new MultiTermSearchParams[] { multiSearchParams }, out searchInfos);
             if(log.IsDebugEnabled)
             {
                 log.DebugFormat("HitsFound : searchTerms:{0} minScore:{1} TargetRequired:{2} SearchExpr:{3} MaxHits:{4}", searchTerms.Length, minScore, multiSearchParams.TargetRequired, multiSearchParams.SearchExpr, multiSearchParams.MaxHits);
