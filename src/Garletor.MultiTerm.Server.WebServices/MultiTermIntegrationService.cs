@@ -106,11 +106,7 @@ namespace Garletor.MultiTerm.Server.WebServices
 
         public int GetTermbaseConceptCount(string sessionId, string physicalDatabaseName)
         {
-            int conceptCount = 0;
-
-            conceptCount = GetTerminologyServer().TermbaseGetEntryCount(GetTermbaseCookie(physicalDatabaseName, sessionId));
-
-            return conceptCount;
+            return GetTerminologyServer().TermbaseGetEntryCount(GetTermbaseCookie(physicalDatabaseName, sessionId));
         }
 
         public string GetTermbaseLanguages(string sessionId, string physicalDatabaseName)
@@ -1111,7 +1107,6 @@ namespace Garletor.MultiTerm.Server.WebServices
         {
             XmlNode descriptionNode = null;
             XmlNode structureNode = null;
-            XmlNode fieldNode = null;
             XmlNode readOnlyNode = null;
             string fieldName = levelNode.SelectSingleNode("TextChild[1]", nsmgr).InnerText;
 
